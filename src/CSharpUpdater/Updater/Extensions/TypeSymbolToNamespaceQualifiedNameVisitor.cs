@@ -1,0 +1,41 @@
+using Microsoft.CodeAnalysis;
+
+namespace CSharpUpdater.Extensions
+{
+	class TypeSymbolToNamespaceQualifiedNameVisitor : SymbolVisitor<string>
+    {
+		public static readonly TypeSymbolToNamespaceQualifiedNameVisitor Instance = new TypeSymbolToNamespaceQualifiedNameVisitor();
+
+		public override string VisitPointerType(IPointerTypeSymbol symbol)
+	    {
+		   return symbol.PointedAtType.Accept(this) + " *";
+	    }
+
+		public override string VisitArrayType(IArrayTypeSymbol symbol)
+		{
+			var result = symbol.ElementType.Accept(this);
+			for (int i = 0; i < symbol.Rank; i++)
+				result += "[]";
+			return result;
+		}
+
+		public override string VisitNamedType(INamedTypeSymbol symbol)
+		{
+			return symbol.ContainingNamespace.Accept(this) + symbol.Name;
+		}
+
+		public override string VisitNamespace(INamespaceSymbol symbol)
+	    {
+			if (symbol.IsGlobalNamespace)
+				return string.Empty;
+
+			var namespacepart = symbol.Name + ".";
+			return symbol.ContainingNamespace.Accept(this) + namespacepart;
+	    }
+
+		public override string VisitTypeParameter(ITypeParameterSymbol symbol)
+		{
+			return symbol.Name;
+		}
+	}
+}
