@@ -19,7 +19,7 @@ using Document = APIUpdater.Framework.Core.Replacements.Document;
 
 namespace CSharpUpdater
 {
-    public class CSharpUpdater : APIUpdaterBase
+    public partial class CSharpUpdater : APIUpdaterBase
     {
         private bool forceUpdate;
         readonly IAPIUpdaterListener logger;
@@ -159,7 +159,7 @@ $"'{err.Location.SourceTree.FilePath}' uses obsolete type/member '{symbolUsedFro
         {
             return references.Select(@ref => MetadataReference.CreateFromFile(
                 @ref.AssemblyPath,
-                new MetadataReferenceProperties(
+                new MetadataReferenceProperties(MetadataImageKind.Assembly,
                     @ref.Aliases == null ? ImmutableArray<string>.Empty : ImmutableArray.ToImmutableArray(@ref.Aliases))));
         }
 

@@ -4,6 +4,7 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Core.Replacements;
+using APIUpdater.Framework.Data;
 using APIUpdater.Framework.Util;
 using System;
 using System.Collections.Generic;
@@ -172,7 +173,7 @@ namespace CSharpUpdater.Steps
 			}
 
 			UpdateCollector.Insert(removeRange, "/*APIUpdater: ");
-			UpdateCollector.Insert(end, "*/");
+			UpdateCollector.Insert(new SourcePosition(end.Line, end.Column + 1), "*/");
 		}
 
 		void RemoveSideEffectFreeArgument(int toBeRemovedIndex, ArgumentSyntax toBeRemoved, ArgumentListSyntax arguments)
@@ -195,7 +196,7 @@ namespace CSharpUpdater.Steps
 
       var newVariableName = UniqueNameProvider.Instance.MakeName(name, range.Start.Line, range.Start.Column);
 
-      var move = UpdateCollector.Move(new SourceRange(range.Start, new SourcePosition(range.End.Line, range.End.Column + 1)), position);
+      var move = UpdateCollector.Move(range, position);
       move.InclusiveRange = false;
       UpdateCollector.Insert(range.Start, $"var {newVariableName} = ");
       UpdateCollector.Insert(range.End, "; ");

@@ -74,7 +74,7 @@ namespace CSharpUpdater.Steps
             var replacementAttributeTypeName = WithMatchingAttributeShortName(typeReplacement.Target.EntityName, node.Name.ToFullString());
             var sourceRange = node.AsSourceRange();
             var isInUsingDirective = node.Ancestors().Any(a => a.IsKind(CSharp.SyntaxKind.UsingDirective));
-            var updatedTypeReference = replacementAttributeTypeName.ILToSourceCodeName().QualifyAsRequired(typeReplacement.Target.DeclaredNamespace, Usings, model, insertUsedNamespaceIfNeeded: isInUsingDirective);
+            var updatedTypeReference = replacementAttributeTypeName.ILToSourceCodeName().QualifyAsRequired(typeReplacement.Target.DeclaredNamespace, Usings, model, mustFullyQualify: isInUsingDirective);
             UpdateCollector.Replace(sourceRange, updatedTypeReference);
             RequiresAnotherPass = typeReplacement.ForceUpdateRound;
         }
@@ -133,7 +133,7 @@ namespace CSharpUpdater.Steps
             }
 
             var isInUsingDirective = node.Ancestors().Any(a => a.IsKind(CSharp.SyntaxKind.UsingDirective));
-            var updatedTypeReference = replacement.ILToSourceCodeName().QualifyAsRequired(typeReplacement.Target.DeclaredNamespace, Usings, model, insertUsedNamespaceIfNeeded: isInUsingDirective);
+            var updatedTypeReference = replacement.ILToSourceCodeName().QualifyAsRequired(typeReplacement.Target.DeclaredNamespace, Usings, model, mustFullyQualify: isInUsingDirective);
             UpdateCollector.Replace(replacementSourceRange, updatedTypeReference);
             RequiresAnotherPass = typeReplacement.ForceUpdateRound;
         }

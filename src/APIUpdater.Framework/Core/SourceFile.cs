@@ -1,0 +1,15 @@
+namespace APIUpdater.Framework.Core
+{
+    public class SourceFile
+    {
+        public SourceFile(string fileName, string contents)
+        {
+            FileName = fileName;
+            Contents = contents;
+        }
+
+        public string FileName { get; }
+
+        public string Contents { get; set; }
+    }
+}
