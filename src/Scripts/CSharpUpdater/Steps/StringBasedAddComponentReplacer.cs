@@ -54,7 +54,7 @@ namespace CSharpUpdater.Steps
 
             var typeName = useNamespace
                 ? $"{namespaceChangeConfig.Target}.{resolvedComponentType.Name}"
-                : resolvedComponentType.Name.QualifyAsRequired(resolvedComponentType.ContainingNamespace.Name, Usings, semanticModel);
+                : resolvedComponentType.Name.QualifyAsRequired(resolvedComponentType.ContainingNamespace.NamespaceNameOrNull(), Usings, semanticModel);
 
             UpdateCollector.Replace(invocationExpression.ArgumentList.Arguments.Single().AsSourceRange(), string.Empty);
 
