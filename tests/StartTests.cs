@@ -83,13 +83,15 @@ public class Player : MonoBehaviour
             Assert.Equal("class M {}", run.Text);
         }
 
-        [Fact]
-        public void AScriptThatCantBeReadIsNamed()
+        [Theory]
+        [InlineData("Missing.cs")]
+        [InlineData("-r:Missing.dll")]
+        public void AScriptOrAnAssemblyThatCantBeReadIsNamed(string responseFile)
         {
-            var run = Updater.Command(new Dictionary<string, string> { ["updates.txt"] = "", ["build.rsp"] = "Missing.cs" }, "updates.txt", "build.rsp");
+            var run = Updater.Command(new Dictionary<string, string> { ["updates.txt"] = "", ["build.rsp"] = responseFile }, "updates.txt", "build.rsp");
 
             Assert.Equal(1, run.ExitCode);
-            Assert.Contains("Missing.cs", run.Log);
+            Assert.Contains(responseFile.Replace("-r:", ""), run.Log);
         }
     }
 }

@@ -54,30 +54,27 @@ namespace APIUpdater.Framework.Core
                 return 1;
             }
 
-            ConfigurationProvider configuration;
-            UpdaterParameters parameters;
-            SourceFile[] inputs;
             try
             {
-                configuration = new ConfigurationProvider(args[0]);
+                var configuration = new ConfigurationProvider(args[0]);
                 var sourceFileNames = new List<string>();
-                parameters = ReadResponseFile(args[1], sourceFileNames);
-                inputs = sourceFileNames.Select(name => new SourceFile(name, File.ReadAllText(name))).ToArray();
+                var parameters = ReadResponseFile(args[1], sourceFileNames);
+                var inputs = sourceFileNames.Select(name => new SourceFile(name, File.ReadAllText(name))).ToArray();
+
+                var updater = createUpdater(configuration, args.Length == 3, new ConsoleListener());
+                foreach (var file in updater.Update(inputs, parameters))
+                {
+                    File.WriteAllText(file.FileName, file.Contents);
+                    Console.WriteLine(file.FileName);
+                }
+
+                return 0;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException)
             {
                 Console.Error.WriteLine(e.Message);
                 return 1;
             }
-
-            var updater = createUpdater(configuration, args.Length == 3, new ConsoleListener());
-            foreach (var file in updater.Update(inputs, parameters))
-            {
-                File.WriteAllText(file.FileName, file.Contents);
-                Console.WriteLine(file.FileName);
-            }
-
-            return 0;
         }
 
         private static UpdaterParameters ReadResponseFile(string responseFile, IList<string> sourceFileNames)
