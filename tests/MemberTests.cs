@@ -109,6 +109,16 @@ namespace CSharpUpdater.Tests
         }
 
         [Fact]
+        public void ANameThatTwoTypesShareResolvesToTheFirstDeclared()
+        {
+            var run = Updater.Start(GameObjectAddComponent, "", true,
+                ("Game.cs", "namespace Game { class Mover : UnityEngine.MonoBehaviour {} }\nnamespace Other { class Mover : UnityEngine.MonoBehaviour {} }"),
+                ("M.cs", "class M { void F(UnityEngine.GameObject g) { g.AddComponent(\"Mover\"); } }"));
+
+            Assert.Equal("class M { void F(UnityEngine.GameObject g) { g.AddComponent<Game.Mover>(); } }", run.Text);
+        }
+
+        [Fact]
         public void ANameThatResolvesToNoTypeIsLeftToTheRuntimeHelper()
         {
             var run = Updater.Update("StringBasedMethodsToReplace UnityEngine.Component::AddComponent(System.String)",

@@ -18,11 +18,11 @@ namespace CSharpUpdater.Tests
         [Fact]
         public void ForceUpdateRoundRunsAnotherPassOverTheUpdatedText()
         {
-            var forced = Updater.Start("TypesToReplace Game.A -> Game.B ForceUpdateRound\nTypesToReplace Game.B -> Game.C", "", true, ("Game.cs", Game), ("M.cs", "class M { Game.A a; }"));
-            var single = Updater.Start("TypesToReplace Game.A -> Game.B\nTypesToReplace Game.B -> Game.C", "", true, ("Game.cs", Game), ("M.cs", "class M { Game.A a; }"));
+            var forced = Updater.Start("TypesToReplace Game.A -> Game.B ForceUpdateRound\nTypesToReplace Game.B -> Game.C", "", true, ("Game.cs", Game), ("M.cs", "class M { Game.A a; Game.B b; }"));
+            var single = Updater.Start("TypesToReplace Game.A -> Game.B\nTypesToReplace Game.B -> Game.C", "", true, ("Game.cs", Game), ("M.cs", "class M { Game.A a; Game.B b; }"));
 
-            Assert.Equal("class M { Game.C a; }", forced.Text);
-            Assert.Equal("class M { Game.B a; }", single.Text);
+            Assert.Equal("class M { Game.C a; Game.C b; }", forced.Text);
+            Assert.Equal("class M { Game.B a; Game.C b; }", single.Text);
         }
 
         [Fact]

@@ -5,7 +5,7 @@ namespace CSharpUpdater.Tests
     public class RemovalTests
     {
         private const string Calc = "namespace Game { public static class Calc { public static int Next() { return 1; } public static void Reset(int value) {} "
-            + "public static int Sum(int a, int b, int c) { return a; } public static int Pair(int a, int b) { return a; } } }";
+            + "public static int Sum(int a, int b, int c) { return a; } public static int Sum(int a, int b) { return a; } public static int Pair(int a, int b) { return a; } } }";
 
         private static Run Update(string configuration, string script)
         {
@@ -29,6 +29,7 @@ class M
         new Rigidbody().SetDensity(2f);
         if (a > 1) body.SetDensity(1f);
         other.rigidbody.SetDensity(a);
+        new System.Action(() => { body.SetDensity(1f); }).Invoke();
     }
 }");
 
@@ -45,8 +46,10 @@ class M
         var SetDensity_10_8 = new Rigidbody(); var SetDensity_10_35 = 2f;
         if (a > 1) {var SetDensity_11_35 = 1f;}
         var SetDensity_12_8 = other.GetComponent<Rigidbody>(); var SetDensity_12_51 = a;
+        new System.Action(() => { var SetDensity_13_50 = 1f; }).Invoke();
     }
 }", run.Text);
+            Assert.Equal(0, Update("MemberReferencesToRemove Game.Calc::Reset(System.Int32)", "class M { void F() => Game.Calc.Reset(1); }").ExitCode);
         }
 
         [Fact]
@@ -79,6 +82,10 @@ class M
         System.Func<int, int, int, int> d = Calc.Sum;
     }
 }", run.Text.Replace("\r\n", "\n"));
+            var forced = Update("MethodSignatureChanges Game.Calc::Sum(System.Int32,System.Int32,System.Int32) -> 2 ForceUpdateRound\n"
+                + "MethodSignatureChanges Game.Calc::Sum(System.Int32,System.Int32) -> 1\nMethodSignatureChanges Game.Calc::Pair(System.Int32,System.Int32) -> 1",
+                "using static Game.Calc;\nclass M { int a = Sum(1, 2, 3) + Pair(4, 5); }");
+            Assert.Equal("using static Game.Calc;\nclass M { int a = Sum(1) + Pair(4); }", forced.Text);
             Assert.Contains("Warning: M.cs (11,45): delegates to method 'Game.Calc.Sum(int, int, int)' cannot be automatically updated (signature change).", run.Log);
         }
     }

@@ -9,7 +9,7 @@ namespace CSharpUpdater.Tests
         [Fact]
         public void AQualifiedNameAndItsCreationMoveToTheNewNamespace()
         {
-            var run = Updater.Update(MovePlayable, "class M { UnityEngine.Experimental.Director.Playable p = new UnityEngine.Experimental.Director.Playable(); }");
+            var run = Updater.Update("MoveToNamespace UnityEngine.Experimental.DirectorKit.Playable -> UnityEngine.Timeline\n" + MovePlayable, "class M { UnityEngine.Experimental.Director.Playable p = new UnityEngine.Experimental.Director.Playable(); }");
 
             Assert.Equal("class M { UnityEngine.Playables.Playable p = new UnityEngine.Playables.Playable(); }", run.Text);
         }
@@ -32,6 +32,16 @@ namespace CSharpUpdater.Tests
                 "using Game.Legacy;\n[Old] class M {}\nnamespace Game.Modern { class OldAttribute : System.Attribute {} }");
 
             Assert.Equal("\n[Game.Modern.Old] class M {}\nnamespace Game.Modern { class OldAttribute : System.Attribute {} }", run.Text);
+        }
+
+        [Fact]
+        public void AGenericTypeKeepsItsArgumentsAndItsNamespaceInUse()
+        {
+            var run = Updater.Start("MoveToNamespace Game.Legacy.Box -> Game.Modern", "", true,
+                ("Game.cs", "namespace Game.Modern { class Box<T> {} }\nnamespace Game.Legacy { class Crate<T> {} }"),
+                ("M.cs", "using Game.Legacy;\nclass M { Crate<int> a; Game.Legacy.Box<int> b; }"));
+
+            Assert.Equal("using Game.Legacy;\nclass M { Crate<int> a; Game.Modern.Box<int> b; }", run.Text);
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace CSharpUpdater.Steps
 
 				matchingConfig = configs.FirstOrDefault (u =>
 					u.Source.EntityName == nameParts [currentNamePart] &&
-					(currentNamePart == 0 || string.Compare(u.Source.Namespace ?? string.Empty, 0, partialNames, 0, partialNamesLength) == 0));
+					(currentNamePart == 0 || (u.Source.Namespace ?? string.Empty).Length == partialNamesLength && string.Compare(u.Source.Namespace ?? string.Empty, 0, partialNames, 0, partialNamesLength) == 0));
 				
 				matchedPartNameIndex = currentNamePart;
 			}

@@ -139,7 +139,7 @@ namespace CSharpUpdater
                         continue;
 
                     var syntaxTree = compilationUnit.SyntaxTrees
-                        .SingleOrDefault(st => symbolUsedFromSameCompilationUnit.Locations.Select(l => l?.SourceTree?.FilePath).Contains(st.FilePath));
+                        .FirstOrDefault(st => symbolUsedFromSameCompilationUnit.Locations.Select(l => l?.SourceTree?.FilePath).Contains(st.FilePath));
 
                     if (null == syntaxTree)
                         continue;

@@ -165,6 +165,8 @@ namespace CSharpUpdater.Steps
     /// <param name="node">Node being visited.</param>
     public override void VisitGenericName(GenericNameSyntax node)
     {
+      CollectNamespaceUsage(node);
+
       // some configs can be provided both for a generic type and its parameters
       foreach (var a in node.TypeArgumentList.Arguments)
       {
@@ -203,12 +205,13 @@ namespace CSharpUpdater.Steps
       }
       else
       {       
-        UpdateCollector.Replace(candidateNode.AsSourceRange(), namespaceChange.Replacement);
+        var genericName = (candidateNode as QualifiedNameSyntax)?.Right as GenericNameSyntax; // its type arguments stay
+        UpdateCollector.Replace(genericName == null ? candidateNode.AsSourceRange() : candidateNode.AsSourceRangeWithExplicitEndLocation(genericName.Identifier), namespaceChange.Replacement);
       }
       // report moving from this namespace as some namespaces could be now orphaned after the move
       movedFromNamespaces.Add(namespaceChange.Config.Source.Namespace);
 
-      RequiresAnotherPass = namespaceChange.Config.ForceUpdateRound;
+      RequiresAnotherPass |= namespaceChange.Config.ForceUpdateRound;
       UpdaterContext.State |= APIUpdater.Framework.Core.APIUpdaterState.ChangedStateTransient;
       return true;
     }

@@ -27,7 +27,7 @@ namespace CSharpUpdater.Steps
 
       ProcessInvocation(node, methodSymbol.Name, matchingUpdate.Removals);
 
-			RequiresAnotherPass = matchingUpdate.ForceUpdateRound;
+			RequiresAnotherPass |= matchingUpdate.ForceUpdateRound;
     }
 
 		public override void VisitMemberAccessExpression (MemberAccessExpressionSyntax node)

@@ -8,7 +8,7 @@ namespace CSharpUpdater.Extensions
 	{
 		public static ITypeSymbol FindTypeDeclarationByName(this CSharpCompilation compilation, string name)
 		{
-			var ret = compilation.GetSymbolsWithName(candiate => candiate == name, SymbolFilter.Type).Cast<ITypeSymbol>().SingleOrDefault();
+			var ret = compilation.GetSymbolsWithName(candiate => candiate == name, SymbolFilter.Type).Cast<ITypeSymbol>().FirstOrDefault();
 			if (ret != null)
 				return ret;
 

@@ -14,8 +14,7 @@ namespace CSharpUpdater.Extensions
 		public override string VisitArrayType(IArrayTypeSymbol symbol)
 		{
 			var result = symbol.ElementType.Accept(this);
-			for (int i = 0; i < symbol.Rank; i++)
-				result += "[]";
+			result += "[" + new string(',', symbol.Rank - 1) + "]";
 			return result;
 		}
 

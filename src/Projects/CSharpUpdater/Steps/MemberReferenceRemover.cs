@@ -45,6 +45,7 @@ namespace CSharpUpdater.Steps
 
         public override void VisitMemberAccessExpression(MemberAccessExpressionSyntax node)
         {
+            base.VisitMemberAccessExpression(node);
             ReplaceIfRequired(
                 node,
                 node.Expression,
@@ -113,7 +114,7 @@ namespace CSharpUpdater.Steps
 
             RemoveMemberReferenceAndKeepTargetExpressionIfRequired(target, node, name.Identifier, invocation, startOfMemberToRemove); 
 
-            RequiresAnotherPass = removalConfig.ForceUpdateRound;
+            RequiresAnotherPass |= removalConfig.ForceUpdateRound;
         }
 
         private void RemoveMemberReferenceAndKeepTargetExpressionIfRequired(ExpressionSyntax target, ExpressionSyntax start, SyntaxToken identifier, InvocationExpressionSyntax invocationToRemove, LinePosition startOfMemberToRemove)
@@ -144,9 +145,9 @@ namespace CSharpUpdater.Steps
         private void WrapStatementsInBlockIfNeeded(SyntaxNode invocation)
         {
             var statement = (ExpressionStatementSyntax)invocation.FirstAncestorOrSelf<SyntaxNode>(node => node.IsKind(SyntaxKind.ExpressionStatement));
-            var scopeIntroduced = statement.Parent.IsKind(SyntaxKind.Block);
+            var scopeIntroduced = statement == null || statement.Parent.IsKind(SyntaxKind.Block);
             if (scopeIntroduced)
-                return; // the call is already in new scope - no need to wrap in block
+                return; // the call is not in an expression statement, or already in new scope - no need to wrap in block
 
             // If it's within control statement that introduces new scope (for example `if` or `foreach`)
             // we need to wrap the call in block to take care of the variables that out params now become.

@@ -37,7 +37,7 @@ namespace CSharpUpdater.Steps
             var replacementName = ReplacementFullyQualifiedNameFor(resolved.Symbol, config, semanticModel);
             UpdateCollector.Replace(replacementRange, replacementName);
 
-            RequiresAnotherPass = config.ForceUpdateRound;
+            RequiresAnotherPass |= config.ForceUpdateRound;
         }
 
 

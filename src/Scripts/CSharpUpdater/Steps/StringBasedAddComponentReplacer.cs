@@ -40,7 +40,7 @@ namespace CSharpUpdater.Steps
                 {
                     UpdateResolvedComponentType(invocationExpression, resolvedComponentType, namespaceChangeConfig);
 
-                    RequiresAnotherPass = addComponentConfig.ForceUpdateRound;
+                    RequiresAnotherPass |= addComponentConfig.ForceUpdateRound;
                 }
             }
         }

@@ -76,7 +76,7 @@ namespace CSharpUpdater.Steps
             var isInUsingDirective = node.Ancestors().Any(a => a.IsKind(CSharp.SyntaxKind.UsingDirective));
             var updatedTypeReference = replacementAttributeTypeName.ILToSourceCodeName().QualifyAsRequired(typeReplacement.Target.DeclaredNamespace, Usings, model, mustFullyQualify: isInUsingDirective);
             UpdateCollector.Replace(sourceRange, updatedTypeReference);
-            RequiresAnotherPass = typeReplacement.ForceUpdateRound;
+            RequiresAnotherPass |= typeReplacement.ForceUpdateRound;
         }
 
         private string WithMatchingAttributeShortName(string replacementAttributeTypeName, string originalName)
@@ -135,7 +135,7 @@ namespace CSharpUpdater.Steps
             var isInUsingDirective = node.Ancestors().Any(a => a.IsKind(CSharp.SyntaxKind.UsingDirective));
             var updatedTypeReference = replacement.ILToSourceCodeName().QualifyAsRequired(typeReplacement.Target.DeclaredNamespace, Usings, model, mustFullyQualify: isInUsingDirective);
             UpdateCollector.Replace(replacementSourceRange, updatedTypeReference);
-            RequiresAnotherPass = typeReplacement.ForceUpdateRound;
+            RequiresAnotherPass |= typeReplacement.ForceUpdateRound;
         }
 
         private static bool IsNestedTypeOf(SymbolInfo inner, SymbolInfo outer)

@@ -66,7 +66,7 @@ namespace CSharpUpdater.Steps
             if (!IsSimpleNameReplacement(member, replacement, out listedNamespace))
                 return false;
 
-            RequiresAnotherPass = replacement.ForceUpdateRound;
+            RequiresAnotherPass |= replacement.ForceUpdateRound;
 
             if (!CommentedOutClashingNamedExpression(nodeToReplace, replacement.Target.MemberName))
             {

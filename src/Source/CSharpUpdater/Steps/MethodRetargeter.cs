@@ -33,7 +33,7 @@ namespace CSharpUpdater.Steps
             UpdateCollector.Move(argument, exchanged.Start);
             UpdateCollector.Replace(nodeToReplace.AsSourceRange(), replacement.Target.MemberName);
 
-            RequiresAnotherPass = replacement.ForceUpdateRound;
+            RequiresAnotherPass |= replacement.ForceUpdateRound;
         }
 
         protected override MethodRetargetConfig ConfigFor(IEnumerable<MethodRetargetConfig> candidates, MemberReferenceSpec member)
