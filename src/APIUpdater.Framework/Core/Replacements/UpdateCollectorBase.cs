@@ -66,13 +66,14 @@ namespace APIUpdater.Framework.Core.Replacements
 
                 if (update.IsReplacement)
                 {
-                    if (applied.Any(earlier => earlier.IsReplacement && earlier.Start < update.End && update.Start < earlier.End && !(update.Start <= earlier.Start && earlier.End <= update.End)))
+                    Func<SourceUpdate, bool> covered = earlier => earlier.IsReplacement && update.Start <= earlier.Start && earlier.End <= update.End;
+                    if (applied.Any(earlier => earlier.IsReplacement && earlier.Start < update.End && update.Start < earlier.End && !covered(earlier)))
                     {
                         listener.Log(LogLevel.Warning, "An update of ({0},{1})-({2},{3}) overlaps an earlier one and is not applied.",
                             update.Range.Start.Line, update.Range.Start.Column, update.Range.End.Line, update.Range.End.Column);
                         continue;
                     }
-                    applied.RemoveAll(earlier => earlier.IsReplacement && update.Start <= earlier.Start && earlier.End <= update.End);
+                    applied.RemoveAll(earlier => covered(earlier));
                 }
 
                 update.Carrier = update.IsMove ? null : applied.LastOrDefault(move => move.IsMove && move.Start <= update.Anchor && update.Anchor <= move.EndColumn);
