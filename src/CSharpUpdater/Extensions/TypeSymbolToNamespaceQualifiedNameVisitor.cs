@@ -28,8 +28,7 @@ namespace CSharpUpdater.Extensions
 			if (symbol.IsGlobalNamespace)
 				return string.Empty;
 
-			var namespacepart = symbol.Name + ".";
-			return symbol.ContainingNamespace.Accept(this) + namespacepart;
+			return symbol.ContainingNamespace.Accept(this) + symbol.Name + ".";
 	    }
 
 		public override string VisitTypeParameter(ITypeParameterSymbol symbol)

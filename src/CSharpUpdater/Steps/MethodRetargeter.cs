@@ -23,8 +23,7 @@ namespace CSharpUpdater.Steps
 
             var memberAccessExpression = (MemberAccessExpressionSyntax) parentInvocationExpression.Expression;
 
-            int firstArgument = replacement.ArgumentToReplace;
-            var argumentNodeToReplace = parentInvocationExpression.ArgumentList.Arguments.ElementAt(firstArgument);
+            var argumentNodeToReplace = parentInvocationExpression.ArgumentList.Arguments.ElementAt(replacement.ArgumentToReplace);
 
             var exchanged = memberAccessExpression.Expression.GetLocation().GetLineSpan().AsSourceRange();
             var argument = argumentNodeToReplace.AsSourceRange();
@@ -44,8 +43,7 @@ namespace CSharpUpdater.Steps
         protected override IEnumerable<MethodRetargetConfig> CandidateConfigurationsMatchingMemberName(string name)
         {
             int nameHashCode = name.GetHashCode();
-            var candidates = Configuration.MethodRetargets.Where(mr => mr.Source.MemberName.GetHashCode() == nameHashCode);
-            return candidates;
+            return Configuration.MethodRetargets.Where(mr => mr.Source.MemberName.GetHashCode() == nameHashCode);
         }
     }
 }

@@ -57,7 +57,7 @@ namespace CSharpUpdater.Steps
       // create alias list
       if (node.Alias != null)
       {
-        aliasedTypes.Add(((SimpleNameSyntax)node.Alias.Name).Identifier.Text, node);
+        aliasedTypes.Add(node.Alias.Name.Identifier.Text, node);
         node.Name.Accept(this);
       }
       // keep record of all the unused namespaces (after the move we will be able to remove them if unused)  
@@ -284,7 +284,7 @@ namespace CSharpUpdater.Steps
       if (updateToBeApplied.RootAlias == null) return false;
 
       var identifiersByName = typeNode.SyntaxTree.GetRoot().DescendantNodes().OfType<IdentifierNameSyntax>()
-        .Where(i => i.Identifier.Text == ((SimpleNameSyntax)updateToBeApplied.RootAlias.Alias.Name).Identifier.Text)
+        .Where(i => i.Identifier.Text == updateToBeApplied.RootAlias.Alias.Name.Identifier.Text)
         .Where(id => (id.Parent as QualifiedNameSyntax)?.Left == id).Select(id => id.Ancestors().OfType<QualifiedNameSyntax>().Last())
         .Distinct(IdentifierComparer.Instance);
 

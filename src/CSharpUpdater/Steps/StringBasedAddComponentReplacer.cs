@@ -154,8 +154,7 @@ namespace CSharpUpdater.Steps
 
             var invocationMemberReferenceSpec = symbol.Symbol.AsMemberReferenceSpec();
 
-            var addComponentConfig = candidates.SingleOrDefault(c => c.Source.Matches(invocationMemberReferenceSpec));
-            return addComponentConfig;
+            return candidates.SingleOrDefault(c => c.Source.Matches(invocationMemberReferenceSpec));
         }
     }
 }
