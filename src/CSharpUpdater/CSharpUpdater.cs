@@ -33,18 +33,18 @@ namespace CSharpUpdater
 
         protected override IEnumerable<SourceFile> RunUpdater(SourceFile[] inputs, UpdaterParameters parameters)
         {
-            var collector = new List<SourceFile>();
+            var updatedFiles = new List<SourceFile>();
             var sourceFilesToSyntaxTrees = ParseSyntaxTrees(inputs, parameters);
             var compilationUnit = CreateCSharpCompilationFrom(sourceFilesToSyntaxTrees.Keys, parameters, logger);
 
-            ISet<string> compilableFileNames = null;
+            ISet<string> fileNamesWithDiagnostics = null;
 
             if (!forceUpdate)
-                compilableFileNames = new SortedSet<string>(compilationUnit.GetDiagnostics().Where(d => d.Location.IsInSource && d.Severity != DiagnosticSeverity.Hidden).Select(d => System.IO.Path.GetFileName(d.Location.SourceTree.FilePath)));
+                fileNamesWithDiagnostics = new SortedSet<string>(compilationUnit.GetDiagnostics().Where(d => d.Location.IsInSource && d.Severity != DiagnosticSeverity.Hidden).Select(d => System.IO.Path.GetFileName(d.Location.SourceTree.FilePath)));
 
-            foreach (var sy in compilationUnit.SyntaxTrees)
+            foreach (var syntaxTree in compilationUnit.SyntaxTrees)
             {
-                if (compilableFileNames != null && !compilableFileNames.Contains(Path.GetFileName(sy.FilePath)))
+                if (fileNamesWithDiagnostics != null && !fileNamesWithDiagnostics.Contains(Path.GetFileName(syntaxTree.FilePath)))
                     continue;
 
                 var updateContext = new CSharpUpdaterContext(compilationUnit, Configuration, logger);
@@ -52,7 +52,7 @@ namespace CSharpUpdater
 
                 foreach (var updater in pipeline)
                 {
-                    updater.Visit(sy.GetRoot());
+                    updater.Visit(syntaxTree.GetRoot());
                     RequiresMorePasses |= updater.RequiresAnotherPass;
 
                     if (updateContext.State == APIUpdaterState.Failed)
@@ -62,11 +62,11 @@ namespace CSharpUpdater
                 if (updateContext.Collector.Count == 0)
                     continue;
 
-                sourceFilesToSyntaxTrees[sy].Contents = updateContext.Collector.ApplyOn(new RoslynCSharpDocument(sy.ToString()));
-                collector.Add(sourceFilesToSyntaxTrees[sy]);
+                sourceFilesToSyntaxTrees[syntaxTree].Contents = updateContext.Collector.ApplyOn(new RoslynCSharpDocument(syntaxTree.ToString()));
+                updatedFiles.Add(sourceFilesToSyntaxTrees[syntaxTree]);
             }
 
-            return collector;
+            return updatedFiles;
         }
 
         private CSharpCompilation CreateCSharpCompilationFrom(IEnumerable<SyntaxTree> trees, UpdaterParameters parameters, IAPIUpdaterListener logger)

@@ -64,17 +64,17 @@ namespace CSharpUpdater.Steps
 
         private void UpdateUnresolvableComponentType(InvocationExpressionSyntax invocationExpression, ArgumentSyntax componentArg)
         {
-            var updateResolverStartsWithIdentifier = invocationExpression.Expression as MemberAccessExpressionSyntax;
-            var updateResolveeStartExpression = updateResolverStartsWithIdentifier != null
-                ? updateResolverStartsWithIdentifier.Expression
+            var memberAccess = invocationExpression.Expression as MemberAccessExpressionSyntax;
+            var callStartExpression = memberAccess != null
+                ? memberAccess.Expression
                 : invocationExpression.Expression;
-            var insertUmbrellaObjectReference = updateResolverStartsWithIdentifier == null;
+            var insertThisReference = memberAccess == null;
 
-            UpdateCollector.Insert(updateResolveeStartExpression.AsSourcePosition(), ScriptUpdatingConstants.RuntimeHelperClass.FullName + (insertUmbrellaObjectReference ? "." : ""));
-            if (insertUmbrellaObjectReference)
+            UpdateCollector.Insert(callStartExpression.AsSourcePosition(), ScriptUpdatingConstants.RuntimeHelperClass.FullName + (insertThisReference ? "." : ""));
+            if (insertThisReference)
                 UpdateCollector.Insert(componentArg.AsSourcePosition(), "this");
             else
-                UpdateCollector.Move(updateResolveeStartExpression.AsSourceRange(), componentArg.AsSourcePosition());
+                UpdateCollector.Move(callStartExpression.AsSourceRange(), componentArg.AsSourcePosition());
 
             var invocationLocation = invocationExpression.GetLocation().GetLineSpan();
             UpdateCollector.Insert(componentArg.AsSourcePosition(), $", \"{invocationLocation.Path} ({invocationLocation.StartLinePosition.Line + 1},{invocationLocation.StartLinePosition.Character + 1})\", ");
